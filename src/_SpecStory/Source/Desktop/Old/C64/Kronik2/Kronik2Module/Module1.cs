@@ -1,0 +1,1019 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+using b;
+
+internal partial class Module1
+{
+    [FixedAddressValueType]
+    internal static int exitGuard;
+
+    [FixedAddressValueType]
+    internal static Progress.State currentProgress;
+
+    [FixedAddressValueType]
+    internal static bool isInitialized;
+
+    [FixedAddressValueType]
+    internal static Progress.State previousProgress;
+
+    [FixedAddressValueType]
+    internal static int exitRegistered;
+
+    [FixedAddressValueType]
+    internal static Progress.State startupProgress;
+
+    [FixedAddressValueType]
+    internal static Progress.State shutdownProgress;
+
+    [FixedAddressValueType]
+    internal static uint __exit_list_size_app_domain;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+    [FixedAddressValueType]
+    internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+    [FixedAddressValueType]
+    internal static unsafe void* fiberHandle;
+
+    [FixedAddressValueType]
+    internal static int fiberRefCount;
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint _mainCRTStartup();
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _getFiberPtrId();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _amsg_exit(int p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void __security_init_cookie();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void Sleep(uint p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowModuleLoadException(string p0, Exception p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowModuleLoadException(string p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void RaiseModuleLoadFailure();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void ThrowNestedModuleLoadException(Exception p0, Exception p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void RegisterModuleUninitializer(EventHandler p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _cexit();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void terminate();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.o* StringConstruct(StandardLibrary.o* p0, StandardLibrary.o* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void StringDestruct(StandardLibrary.o* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* StringCStr(StandardLibrary.o* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* @new(uint p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void delete(void* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void FreeMemory(void* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.exception* ExceptionConstruct(StandardLibrary.exception* p0, StandardLibrary.exception* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void ExceptionDestruct(StandardLibrary.exception* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _encode_pointer(void* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _decode_pointer(void* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* _encoded_null();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint StringLength(sbyte* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static extern unsafe bool IntLess(int* p0, int* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static extern unsafe bool IosGood(StandardLibrary.ios_base* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int IosFlags(StandardLibrary.ios_base* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int IosWidth(StandardLibrary.ios_base* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int IosWidth(StandardLibrary.ios_base* p0, int p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamEndLine(StandardLibrary.q* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.o* StringConstruct(StandardLibrary.o* p0, sbyte* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void IosClear(StandardLibrary.r* p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.u* IosRdbuf(StandardLibrary.r* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, int p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, uint p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamFlush(StandardLibrary.q* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int BufferPutChar(StandardLibrary.u* p0, sbyte p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void BufferLock(StandardLibrary.u* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte IosFill(StandardLibrary.r* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void BufferUnlock(StandardLibrary.u* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* IosTie(StandardLibrary.r* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void StreamSuffix(StandardLibrary.q* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int BufferPutString(StandardLibrary.u* p0, sbyte* p1, int p2);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int __CxxQueryExceptionSize();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxDetectRethrow(void* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int fclose(_iobuf* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe double atof(sbyte* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe _iobuf* fopen(sbyte* p0, sbyte* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* strtok(sbyte* p0, sbyte* p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* fgets(sbyte* p0, int p1, _iobuf* p2);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void _invalid_parameter_noinfo();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int fgetc(_iobuf* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int atoi(sbyte* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* AllocateMemory(uint p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static extern bool IsExceptionUncaught();
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.exception* ExceptionConstruct(StandardLibrary.exception* p0, sbyte** p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.exception* ExceptionConstruct(StandardLibrary.exception* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* ExceptionWhat(StandardLibrary.exception* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int feof(_iobuf* p0);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, float p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, double p1);
+
+    [DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void exit(int p0);
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool CanRunNativeExit()
+    {
+        if ((byte)((__native_dllmain_reason == uint.MaxValue) ? 1 : 0) != 0)
+        {
+            return true;
+        }
+        if (__native_vcclrit_reason != uint.MaxValue)
+        {
+            return true;
+        }
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
+    }
+
+    internal static unsafe int PinCookie(void* cookie)
+    {
+        GC.KeepAlive(int.MaxValue);
+        return 0;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ShouldRunStartup()
+    {
+        if (((ik() && !dj) || (il() && !dl && __native_startup_state == __enative_startup_state.uninitialized)) ? true : false)
+        {
+            return true;
+        }
+        return false;
+    }
+
+    internal static void ResetExitRegistered()
+    {
+        exitRegistered = 0;
+    }
+
+    internal static void ResetExitGuard()
+    {
+        exitGuard = 0;
+    }
+
+    internal static void ResetInitialized()
+    {
+        isInitialized = false;
+    }
+
+    internal static void ResetStartupProgress()
+    {
+        startupProgress = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetPreviousProgress()
+    {
+        previousProgress = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetShutdownProgress()
+    {
+        shutdownProgress = Progress.State.Uninitialized;
+    }
+
+    internal static void ResetCurrentProgress()
+    {
+        currentProgress = Progress.State.Uninitialized;
+    }
+
+    internal static unsafe void ReportAppDomainInitFailure(LanguageSupport* languageSupport)
+    {
+        SetHandleMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        io();
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void RegisterUnloadEvents(LanguageSupport* languageSupport)
+    {
+        SetHandleMessage((HandleSlot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterModuleUninitializer(OnAppDomainUnload);
+    }
+
+    internal static void InvokeAppExit()
+    {
+        _app_exit_callback();
+    }
+
+    internal static unsafe int RunProcessExitCleanup(void* cookie)
+    {
+        _exit_callback();
+        dj = false;
+        if (dq)
+        {
+            _cexit();
+            __native_startup_state = __enative_startup_state.uninitialized;
+            dq = false;
+        }
+        dl = false;
+        return 0;
+    }
+
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    [PrePrepareMethod]
+    internal static void OnAppDomainUnload(object source, EventArgs arguments)
+    {
+        if (exitRegistered != 0 && Interlocked.Exchange(ref exitGuard, 1) == 0)
+        {
+            bool isLast = Interlocked.Decrement(ref dm) == 0;
+            _app_exit_callback();
+            if (isLast)
+            {
+                jg();
+            }
+        }
+    }
+
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void HandleUnloadFailure(LanguageSupport* languageSupport, Exception innerException)
+    {
+        try
+        {
+            bool isLast = Interlocked.Decrement(ref dm) == 0;
+            InvokeAppExit();
+            if (isLast)
+            {
+                jg();
+            }
+        }
+        catch (Exception failure)
+        {
+            ThrowNestedModuleLoadException(innerException, failure);
+        }
+        catch
+        {
+            ThrowNestedModuleLoadException(innerException, null);
+        }
+    }
+
+    [DebuggerStepThrough]
+    [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+    internal static unsafe void InitializeNativeModule(LanguageSupport* languageSupport)
+    {
+        bool counted = false;
+        RuntimeHelpers.PrepareConstrainedRegions();
+        try
+        {
+            SetHandleMessage((HandleSlot*)languageSupport, "The C++ module failed to load.\n");
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+            }
+            finally
+            {
+                Interlocked.Increment(ref dm);
+                counted = true;
+            }
+            jd(languageSupport);
+        }
+        catch (Exception ex)
+        {
+            if (counted)
+            {
+                HandleUnloadFailure(languageSupport, ex);
+            }
+            ThrowModuleLoadException(GetHandleMessage((HandleSlot*)languageSupport), ex);
+        }
+        catch
+        {
+            if (counted)
+            {
+                HandleUnloadFailure(languageSupport, null);
+            }
+            ThrowModuleLoadException(GetHandleMessage((HandleSlot*)languageSupport), (Exception)null);
+        }
+    }
+
+    internal static unsafe LanguageSupport* CreateHandleSlot(LanguageSupport* languageSupport)
+    {
+        AllocHandleSlot((HandleSlot*)languageSupport);
+        return languageSupport;
+    }
+
+    internal static unsafe void FreeHandleSlotPointer(LanguageSupport* languageSupport)
+    {
+        FreeHandle((HandleSlot*)languageSupport);
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe HandleSlot* AllocHandleSlot(HandleSlot* slot)
+    {
+        IntPtr handle = (IntPtr)GCHandle.Alloc(null);
+        *(int*)slot = (int)handle.ToPointer();
+        return slot;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void FreeHandle(HandleSlot* slot)
+    {
+        IntPtr pointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Free();
+        *(int*)slot = 0;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe HandleSlot* SetHandleMessage(HandleSlot* slot, string message)
+    {
+        IntPtr pointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)pointer;
+        handle.Target = message;
+        return slot;
+    }
+
+    internal static unsafe string GetHandleMessage(HandleSlot* slot)
+    {
+        IntPtr pointer = new IntPtr(*(int*)slot);
+        GCHandle handle = (GCHandle)pointer;
+        return (string)handle.Target;
+    }
+
+    internal static unsafe sbyte* GetLogicErrorMessage(StandardLibrary.logic_error* error)
+    {
+        return StringCStr((StandardLibrary.o*)((byte*)error + 12));
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe ValueType GetFiberObject()
+    {
+        if (fiberHandle != null)
+        {
+            IntPtr handle = new IntPtr(fiberHandle);
+            return (ValueType)GCHandle.FromIntPtr(handle);
+        }
+        return null;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool HasFiberObject()
+    {
+        if (kd() == null)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe void EnsureFiberObject()
+    {
+        if (!HasFiberObject())
+        {
+            object fiberObject = new object();
+            fiberHandle = null;
+            kc(fiberObject);
+            fiberRefCount = 0;
+        }
+        fiberRefCount = fiberRefCount + 1;
+    }
+
+    [DebuggerStepThrough]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool TryEnsureFiber()
+    {
+        EnsureFiberObject();
+        return HasFiberObject();
+    }
+
+    [DebuggerStepThrough]
+    internal static void DecrementFiberRef()
+    {
+        fiberRefCount = fiberRefCount - 1;
+        if (fiberRefCount == 0)
+        {
+            ke();
+        }
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe int _initatexit_m()
+    {
+        bool expected = true;
+        int result = 0;
+        bool ready = TryEnsureFiber() == expected;
+        if (ready == true)
+        {
+            IntPtr memory = Marshal.AllocHGlobal(128);
+            eu = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            ev = eu;
+            et = 32u;
+            result = 1;
+        }
+        return result;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe int _initatexit_app_domain()
+    {
+        bool expected = true;
+        bool ready = TryEnsureFiber() == expected;
+        if (ready == true)
+        {
+            IntPtr memory = Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(memory.ToPointer());
+            __onexitend_app_domain = __onexitbegin_app_domain;
+            __exit_list_size_app_domain = 32u;
+        }
+        return 1;
+    }
+
+    [DebuggerStepThrough]
+    internal static ModuleHandle GetThisModuleHandle()
+    {
+        return typeof(ThisModule).Module.ModuleHandle;
+    }
+
+    [DebuggerStepThrough]
+    internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken)
+    {
+        IntPtr functionPointer = GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer();
+        return (delegate*<void*>)functionPointer.ToPointer();
+    }
+
+    internal static unsafe void delete(void* pointer, void* place)
+    {
+    }
+
+    [SpecialName]
+    internal static unsafe sScan* CopyScan(sScan* target, sScan* source)
+    {
+        StandardLibrary.ay* peptides;
+        StandardLibrary.ay* memory = (StandardLibrary.ay*)@new(24u);
+        bool constructed = false;
+        try
+        {
+            if (memory != null)
+            {
+                peptides = le(memory);
+                constructed = true;
+            }
+            else
+            {
+                peptides = null;
+                constructed = true;
+            }
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                delete(memory);
+            }
+        }
+        *(StandardLibrary.ay**)target = peptides;
+        uint _Pos = 0u;
+        StandardLibrary.ay* sourcePeptides = *(StandardLibrary.ay**)source;
+        StandardLibrary.ay* current = sourcePeptides;
+        uint count = (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6);
+        if (0u < count)
+        {
+            do
+            {
+                lh(*(StandardLibrary.ay**)target, lg(sourcePeptides, _Pos));
+                _Pos = _Pos + 1;
+                sourcePeptides = *(StandardLibrary.ay**)source;
+                current = sourcePeptides;
+            }
+            while (_Pos < (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6));
+        }
+        *(int*)((byte*)target + 4) = *(int*)((byte*)source + 4);
+        sbyte* from = (sbyte*)((byte*)source + 8);
+        sbyte* to = (sbyte*)((byte*)target + 8);
+        sbyte character;
+        do
+        {
+            character = *from;
+            *to = character;
+            from = from + 1;
+            to = to + 1;
+        }
+        while (character != 0);
+        *(float*)((byte*)target + 264) = *(float*)((byte*)source + 264);
+        return target;
+    }
+
+    internal static unsafe void ReleasePepProfile(sPepProfile* profile)
+    {
+        FreeMemory(*(void**)((byte*)profile + 200));
+    }
+
+    internal static unsafe double InterpolateLinear(CKronik2* instance, int x1, int x2, double y1, double y2, int x)
+    {
+        double slope = (y2 - y1) / (x2 - x1);
+        return y2 - x2 * slope + x * slope;
+    }
+
+    internal static unsafe StandardLibrary.ba* MakeBufferView(StandardLibrary.ay* vector, StandardLibrary.ba* view)
+    {
+        PepRecord* first = *(PepRecord**)((byte*)vector + 12);
+        *(int*)view = 0;
+        if ((nuint)first > (nuint)(*(PepRecord**)((byte*)vector + 16)))
+        {
+            _invalid_parameter_noinfo();
+        }
+        *(int*)view = *(int*)vector;
+        *(PepRecord**)((byte*)view + 4) = first;
+        return view;
+    }
+
+    internal static unsafe uint GetElementCount(StandardLibrary.bb* vector)
+    {
+        return (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 208);
+    }
+
+    internal static unsafe sScan* GetScanAt(StandardLibrary.az* vector, uint _Pos)
+    {
+        if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 268))
+        {
+            _invalid_parameter_noinfo();
+        }
+        return (sScan*)(*(byte**)((byte*)vector + 12) + _Pos * 268);
+    }
+
+    internal static unsafe iTwo* GetTwoAt(StandardLibrary.bd* vector, uint _Pos)
+    {
+        if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) >> 3))
+        {
+            _invalid_parameter_noinfo();
+        }
+        return (iTwo*)(*(byte**)((byte*)vector + 12) + _Pos * 8);
+    }
+
+    internal static unsafe void ShrinkEnd(StandardLibrary.bd* vector)
+    {
+        int last = *(int*)((byte*)vector + 16);
+        if (((last - *(int*)((byte*)vector + 12)) & -8) != 0)
+        {
+            *(int*)((byte*)vector + 16) = last - 8;
+        }
+    }
+
+    internal static unsafe void FreeBufferF(StandardLibrary.bf* buffer)
+    {
+        delete(*(void**)buffer);
+    }
+
+    internal static unsafe void FreeBufferH(StandardLibrary.bh* buffer)
+    {
+        delete(*(void**)buffer);
+    }
+
+    internal static unsafe void FreeBufferJ(StandardLibrary.bj* buffer)
+    {
+        delete(*(void**)buffer);
+    }
+
+    internal static unsafe void FreeBufferL(StandardLibrary.bl* buffer)
+    {
+        delete(*(void**)buffer);
+    }
+
+    internal static unsafe void DestroyPepRange(StandardLibrary.bb* vector, sPepProfile* _First, sPepProfile* _Last)
+    {
+        sPepProfile* current = _First;
+        if (_First != _Last)
+        {
+            do
+            {
+                FreeMemory(*(void**)((byte*)current + 200));
+                current = (sPepProfile*)((byte*)current + 208);
+            }
+            while (current != _Last);
+        }
+    }
+
+    internal static unsafe void ClearPepVector(StandardLibrary.bb* vector)
+    {
+        sPepProfile* first = *(sPepProfile**)((byte*)vector + 12);
+        if (first != null)
+        {
+            sPepProfile* _Last = *(sPepProfile**)((byte*)vector + 16);
+            sPepProfile* current = first;
+            if (current != _Last)
+            {
+                do
+                {
+                    FreeMemory(*(void**)((byte*)current + 200));
+                    current = (sPepProfile*)((byte*)current + 208);
+                }
+                while (current != _Last);
+            }
+            delete(*(void**)((byte*)vector + 12));
+        }
+        *(int*)((byte*)vector + 12) = 0;
+        *(int*)((byte*)vector + 16) = 0;
+        *(int*)((byte*)vector + 20) = 0;
+    }
+
+    internal static unsafe void ClearScanVector(StandardLibrary.az* vector)
+    {
+        sScan* first = *(sScan**)((byte*)vector + 12);
+        if (first != null)
+        {
+            StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
+            oe(first, *(sScan**)((byte*)vector + 16), (StandardLibrary.NativeMoveTarget*)((byte*)vector + 8), tag);
+            delete(*(void**)((byte*)vector + 12));
+        }
+        *(int*)((byte*)vector + 12) = 0;
+        *(int*)((byte*)vector + 16) = 0;
+        *(int*)((byte*)vector + 20) = 0;
+    }
+
+    internal static unsafe void FreePepBlock(StandardLibrary.NativeAssignTarget* allocator, PepRecord* _Ptr, uint count)
+    {
+        delete(_Ptr);
+    }
+
+    internal static unsafe void FreePepProfileBlock(StandardLibrary.NativeCopyTarget* allocator, sPepProfile* _Ptr, uint count)
+    {
+        delete(_Ptr);
+    }
+
+    internal static unsafe void DestroyScanRange(StandardLibrary.az* vector, sScan* _First, sScan* _Last)
+    {
+        StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
+        oe(_First, _Last, (StandardLibrary.NativeMoveTarget*)((byte*)vector + 8), tag);
+    }
+
+    internal static unsafe void FreeScanBlock(StandardLibrary.NativeMoveTarget* allocator, sScan* _Ptr, uint count)
+    {
+        delete(_Ptr);
+    }
+
+    internal static unsafe void FreeTwoBlock(StandardLibrary.NativeSwapTarget* allocator, iTwo* _Ptr, uint count)
+    {
+        delete(_Ptr);
+    }
+
+    internal static unsafe sPepProfile* CopyPepForward(sPepProfile* _First, sPepProfile* _Last, sPepProfile* _Dest)
+    {
+        sPepProfile* end = (sPepProfile*)(((nint)_Last - (nint)_First) / 208 * 208 + (nint)_Dest);
+        sPepProfile* current = _First;
+        if (_First != _Last)
+        {
+            nint offset = (nint)_Dest - (nint)_First;
+            do
+            {
+                kv((sPepProfile*)(offset + (nint)current), current);
+                current = (sPepProfile*)((byte*)current + 208);
+            }
+            while (current != _Last);
+        }
+        return end;
+    }
+
+    internal static unsafe sPepProfile* CopyPepBackward(sPepProfile* _First, sPepProfile* _Last, sPepProfile* _Dest)
+    {
+        sPepProfile* start = (sPepProfile*)((nint)_Dest - ((nint)_Last - (nint)_First) / 208 * 208);
+        sPepProfile* current = _Last;
+        if (_First != _Last)
+        {
+            nint offset = (nint)_Dest - (nint)_Last;
+            do
+            {
+                current = (sPepProfile*)((byte*)current - 208);
+                kv((sPepProfile*)(offset + (nint)current), current);
+            }
+            while (current != _First);
+        }
+        return start;
+    }
+
+    internal static unsafe sScan* CopyScanBackward(sScan* _First, sScan* _Last, sScan* _Dest)
+    {
+        sScan* start = (sScan*)((nint)_Dest - ((nint)_Last - (nint)_First) / 268 * 268);
+        sScan* current = _Last;
+        if (_First != _Last)
+        {
+            nint offset = (nint)_Dest - (nint)_Last;
+            do
+            {
+                current = (sScan*)((byte*)current - 268);
+                kp((sScan*)(offset + (nint)current), current);
+            }
+            while (current != _First);
+        }
+        return start;
+    }
+
+    internal static unsafe void ConstructPepAt(StandardLibrary.NativeCopyTarget* allocator, sPepProfile* _Ptr, sPepProfile* _Val)
+    {
+        sPepProfile* target = _Ptr;
+        void* place = _Ptr;
+        bool constructed = false;
+        try
+        {
+            if (_Ptr == null)
+            {
+                constructed = true;
+            }
+            else
+            {
+                kt(_Ptr, _Val);
+                constructed = true;
+            }
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                delete(target, place);
+            }
+        }
+    }
+
+    internal static unsafe void ConstructScanAt(StandardLibrary.NativeMoveTarget* allocator, sScan* _Ptr, sScan* _Val)
+    {
+        sScan* target = _Ptr;
+        void* place = _Ptr;
+        bool constructed = false;
+        try
+        {
+            if (_Ptr == null)
+            {
+                constructed = true;
+            }
+            else
+            {
+                CopyScan(_Ptr, _Val);
+                constructed = true;
+            }
+        }
+        finally
+        {
+            if (!constructed)
+            {
+                delete(target, place);
+            }
+        }
+    }
+}

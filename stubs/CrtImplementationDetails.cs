@@ -1,0 +1,226 @@
+// Stand-in for the C++/CLI runtime and the C runtime that a mixed assembly links: the module's start
+// (its static constructor), per-process and per-domain start-up and exit tables, the exit lock, and the
+// natives whose work is theirs. The decompiler names their namespace b. Not Kronik2's code.
+using System;
+using System.Runtime.InteropServices;
+using b;
+
+namespace b
+{
+    internal class Progress
+    {
+        internal enum State
+        {
+            Uninitialized
+        }
+    }
+
+    // One GCHandle value, kept as an int.
+    [StructLayout(LayoutKind.Sequential, Size = 4)]
+    internal struct LanguageSupport
+    {
+    }
+
+    [StructLayout(LayoutKind.Sequential, Size = 4)]
+    internal struct HandleSlot
+    {
+    }
+
+    internal class ThisModule
+    {
+    }
+
+    internal class ModuleLoadException : Exception
+    {
+        public ModuleLoadException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+}
+
+internal struct _EXCEPTION_POINTERS
+{
+}
+
+internal struct _iobuf
+{
+}
+
+internal struct _s__ThrowInfo
+{
+}
+
+internal enum __enative_startup_state
+{
+    uninitialized,
+    initialized
+}
+
+internal partial class Module1
+{
+    // Process-wide start-up done, native start-up done, native start-up done by this module.
+    internal static bool dj;
+
+    internal static bool dl;
+
+    internal static bool dq;
+
+    // Initialized app domains.
+    internal static int dm;
+
+    // The process exit table: encoded begin and end, and its size.
+    internal static unsafe void** eu;
+
+    internal static unsafe void** ev;
+
+    internal static uint et;
+
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+    internal static __enative_startup_state __native_startup_state;
+
+    internal static readonly int pointerCookie = new Random().Next();
+
+    static unsafe Module1()
+    {
+        LanguageSupport languageSupport;
+        CreateHandleSlot(&languageSupport);
+        try
+        {
+            InitializeNativeModule(&languageSupport);
+        }
+        finally
+        {
+            FreeHandleSlotPointer(&languageSupport);
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ik()
+    {
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool il()
+    {
+        return true;
+    }
+
+    internal static void io()
+    {
+        __native_startup_state = __enative_startup_state.initialized;
+        dl = true;
+        dq = true;
+        _initatexit_m();
+        dj = true;
+    }
+
+    internal static unsafe void jd(LanguageSupport* languageSupport)
+    {
+        ResetExitRegistered();
+        ResetExitGuard();
+        ResetInitialized();
+        ResetStartupProgress();
+        ResetPreviousProgress();
+        ResetShutdownProgress();
+        ResetCurrentProgress();
+        if (ShouldRunStartup())
+        {
+            ReportAppDomainInitFailure(languageSupport);
+        }
+        _initatexit_app_domain();
+        RegisterUnloadEvents(languageSupport);
+        exitRegistered = 1;
+        isInitialized = true;
+    }
+
+    internal static unsafe void jg()
+    {
+        if (dj)
+        {
+            RunProcessExitCleanup(null);
+        }
+    }
+
+    internal static unsafe void _exit_callback()
+    {
+        FreeExitTable(ref eu, ref ev, ref et);
+    }
+
+    internal static unsafe void _app_exit_callback()
+    {
+        FreeExitTable(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+    }
+
+    internal static unsafe void FreeExitTable(ref void** begin, ref void** end, ref uint size)
+    {
+        if (size != 0u)
+        {
+            Marshal.FreeHGlobal((IntPtr)_decode_pointer(begin));
+            begin = null;
+            end = null;
+            size = 0u;
+            DecrementFiberRef();
+        }
+    }
+
+    internal static unsafe void kc(object lockObject)
+    {
+        if (fiberHandle == null)
+        {
+            fiberHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
+        }
+        else
+        {
+            GCHandle handle = GCHandle.FromIntPtr(new IntPtr(fiberHandle));
+            handle.Target = lockObject;
+        }
+    }
+
+    internal static object kd()
+    {
+        ValueType handle = GetFiberObject();
+        return handle == null ? null : ((GCHandle)handle).Target;
+    }
+
+    internal static unsafe void ke()
+    {
+        GCHandle.FromIntPtr(new IntPtr(fiberHandle)).Free();
+        fiberHandle = null;
+    }
+
+    public static partial void ThrowModuleLoadException(string p0, Exception p1)
+    {
+        throw new ModuleLoadException(p0, p1);
+    }
+
+    public static partial void ThrowNestedModuleLoadException(Exception p0, Exception p1)
+    {
+        throw new ModuleLoadException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", p1 ?? p0);
+    }
+
+    public static partial void RegisterModuleUninitializer(EventHandler p0)
+    {
+        AppDomain.CurrentDomain.DomainUnload += p0;
+        AppDomain.CurrentDomain.ProcessExit += p0;
+    }
+
+    public static partial void _cexit()
+    {
+        Console.Out.Flush();
+    }
+
+    public static unsafe partial void* _encode_pointer(void* p0)
+    {
+        return (void*)((nint)p0 ^ pointerCookie);
+    }
+
+    public static unsafe partial void* _decode_pointer(void* p0)
+    {
+        return (void*)((nint)p0 ^ pointerCookie);
+    }
+}

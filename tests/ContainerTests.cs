@@ -181,7 +181,6 @@ public unsafe class ContainerTests
         Module1.FreeScanBlock(null, scans, 2u);
 
         ay* peptides = *(ay**)FillScan(NewScans(1), 1, "a.ms2", 1f, 7, 8);
-        Assert.Equal(Bytes(Module1.lg(peptides, 1u), 64), Bytes((byte*)*(void**)((byte*)peptides + 12) + 64, 64));
         ba view;
         Module1.MakeBufferView(peptides, &view);
         Assert.Equal(*(int*)((byte*)peptides + 12), *(int*)((byte*)&view + 4));

@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 
 internal partial class Module1
 {
@@ -40,10 +40,10 @@ internal partial class Module1
     internal static unsafe void** __onexitend_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe void* fiberHandle;
+    internal static unsafe void* exitLockHandle;
 
     [FixedAddressValueType]
-    internal static int fiberRefCount;
+    internal static int exitLockRefCount;
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -354,7 +354,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldRunStartup()
     {
-        if (((ik() && !dj) || (il() && !dl && __native_startup_state == __enative_startup_state.uninitialized)) ? true : false)
+        if (((NeedsProcessStartup() && !isProcessInitialized) || (NeedsNativeStartup() && !isNativeInitialized && __native_startup_state == __enative_startup_state.uninitialized)) ? true : false)
         {
             return true;
         }
@@ -399,7 +399,7 @@ internal partial class Module1
     internal static unsafe void ReportAppDomainInitFailure(LanguageSupport* languageSupport)
     {
         SetHandleMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        io();
+        InitializeProcess();
     }
 
     [DebuggerStepThrough]
@@ -417,14 +417,14 @@ internal partial class Module1
     internal static unsafe int RunProcessExitCleanup(void* cookie)
     {
         _exit_callback();
-        dj = false;
-        if (dq)
+        isProcessInitialized = false;
+        if (isNativeInitializedByModule)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.uninitialized;
-            dq = false;
+            isNativeInitializedByModule = false;
         }
-        dl = false;
+        isNativeInitialized = false;
         return 0;
     }
 
@@ -434,11 +434,11 @@ internal partial class Module1
     {
         if (exitRegistered != 0 && Interlocked.Exchange(ref exitGuard, 1) == 0)
         {
-            bool isLast = Interlocked.Decrement(ref dm) == 0;
+            bool isLast = Interlocked.Decrement(ref appDomainCount) == 0;
             _app_exit_callback();
             if (isLast)
             {
-                jg();
+                UninitializeProcess();
             }
         }
     }
@@ -449,11 +449,11 @@ internal partial class Module1
     {
         try
         {
-            bool isLast = Interlocked.Decrement(ref dm) == 0;
+            bool isLast = Interlocked.Decrement(ref appDomainCount) == 0;
             InvokeAppExit();
             if (isLast)
             {
-                jg();
+                UninitializeProcess();
             }
         }
         catch (Exception failure)
@@ -481,10 +481,10 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref dm);
+                Interlocked.Increment(ref appDomainCount);
                 counted = true;
             }
-            jd(languageSupport);
+            InitializeAppDomain(languageSupport);
         }
         catch (Exception ex)
         {
@@ -554,11 +554,11 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe ValueType GetFiberObject()
+    internal static unsafe ValueType GetExitLockHandle()
     {
-        if (fiberHandle != null)
+        if (exitLockHandle != null)
         {
-            IntPtr handle = new IntPtr(fiberHandle);
+            IntPtr handle = new IntPtr(exitLockHandle);
             return (ValueType)GCHandle.FromIntPtr(handle);
         }
         return null;
@@ -566,9 +566,9 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool HasFiberObject()
+    internal static bool HasExitLock()
     {
-        if (kd() == null)
+        if (GetExitLockObject() == null)
         {
             return false;
         }
@@ -576,33 +576,33 @@ internal partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static unsafe void EnsureFiberObject()
+    internal static unsafe void EnsureExitLock()
     {
-        if (!HasFiberObject())
+        if (!HasExitLock())
         {
-            object fiberObject = new object();
-            fiberHandle = null;
-            kc(fiberObject);
-            fiberRefCount = 0;
+            object lockObject = new object();
+            exitLockHandle = null;
+            SetExitLockObject(lockObject);
+            exitLockRefCount = 0;
         }
-        fiberRefCount = fiberRefCount + 1;
+        exitLockRefCount = exitLockRefCount + 1;
     }
 
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool TryEnsureFiber()
+    internal static bool TryEnsureExitLock()
     {
-        EnsureFiberObject();
-        return HasFiberObject();
+        EnsureExitLock();
+        return HasExitLock();
     }
 
     [DebuggerStepThrough]
-    internal static void DecrementFiberRef()
+    internal static void DecrementExitLockRef()
     {
-        fiberRefCount = fiberRefCount - 1;
-        if (fiberRefCount == 0)
+        exitLockRefCount = exitLockRefCount - 1;
+        if (exitLockRefCount == 0)
         {
-            ke();
+            FreeExitLock();
         }
     }
 
@@ -611,13 +611,13 @@ internal partial class Module1
     {
         bool expected = true;
         int result = 0;
-        bool ready = TryEnsureFiber() == expected;
+        bool ready = TryEnsureExitLock() == expected;
         if (ready == true)
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
-            eu = (void**)_encode_pointer(memory.ToPointer());
-            ev = eu;
-            et = 32u;
+            __onexitbegin_m = (void**)_encode_pointer(memory.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
         return result;
@@ -627,7 +627,7 @@ internal partial class Module1
     internal static unsafe int _initatexit_app_domain()
     {
         bool expected = true;
-        bool ready = TryEnsureFiber() == expected;
+        bool ready = TryEnsureExitLock() == expected;
         if (ready == true)
         {
             IntPtr memory = Marshal.AllocHGlobal(128);

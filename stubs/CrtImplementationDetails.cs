@@ -1,11 +1,11 @@
 // Stand-in for the C++/CLI runtime and the C runtime that a mixed assembly links: the module's start
 // (its static constructor), per-process and per-domain start-up and exit tables, the exit lock, and the
-// natives whose work is theirs. The decompiler names their namespace b. Not Kronik2's code.
+// natives whose work is theirs. Not Kronik2's code.
 using System;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal class Progress
     {
@@ -59,22 +59,21 @@ internal enum __enative_startup_state
 
 internal partial class Module1
 {
-    // Process-wide start-up done, native start-up done, native start-up done by this module.
-    internal static bool dj;
+    internal static bool isProcessInitialized;
 
-    internal static bool dl;
+    internal static bool isNativeInitialized;
 
-    internal static bool dq;
+    internal static bool isNativeInitializedByModule;
 
     // Initialized app domains.
-    internal static int dm;
+    internal static int appDomainCount;
 
     // The process exit table: encoded begin and end, and its size.
-    internal static unsafe void** eu;
+    internal static unsafe void** __onexitbegin_m;
 
-    internal static unsafe void** ev;
+    internal static unsafe void** __onexitend_m;
 
-    internal static uint et;
+    internal static uint __exit_list_size;
 
     internal static uint __native_dllmain_reason = uint.MaxValue;
 
@@ -99,27 +98,27 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ik()
+    internal static bool NeedsProcessStartup()
     {
         return true;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool il()
+    internal static bool NeedsNativeStartup()
     {
         return true;
     }
 
-    internal static void io()
+    internal static void InitializeProcess()
     {
         __native_startup_state = __enative_startup_state.initialized;
-        dl = true;
-        dq = true;
+        isNativeInitialized = true;
+        isNativeInitializedByModule = true;
         _initatexit_m();
-        dj = true;
+        isProcessInitialized = true;
     }
 
-    internal static unsafe void jd(LanguageSupport* languageSupport)
+    internal static unsafe void InitializeAppDomain(LanguageSupport* languageSupport)
     {
         ResetExitRegistered();
         ResetExitGuard();
@@ -138,9 +137,9 @@ internal partial class Module1
         isInitialized = true;
     }
 
-    internal static unsafe void jg()
+    internal static unsafe void UninitializeProcess()
     {
-        if (dj)
+        if (isProcessInitialized)
         {
             RunProcessExitCleanup(null);
         }
@@ -148,7 +147,7 @@ internal partial class Module1
 
     internal static unsafe void _exit_callback()
     {
-        FreeExitTable(ref eu, ref ev, ref et);
+        FreeExitTable(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
     }
 
     internal static unsafe void _app_exit_callback()
@@ -164,33 +163,33 @@ internal partial class Module1
             begin = null;
             end = null;
             size = 0u;
-            DecrementFiberRef();
+            DecrementExitLockRef();
         }
     }
 
-    internal static unsafe void kc(object lockObject)
+    internal static unsafe void SetExitLockObject(object lockObject)
     {
-        if (fiberHandle == null)
+        if (exitLockHandle == null)
         {
-            fiberHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
+            exitLockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
         }
         else
         {
-            GCHandle handle = GCHandle.FromIntPtr(new IntPtr(fiberHandle));
+            GCHandle handle = GCHandle.FromIntPtr(new IntPtr(exitLockHandle));
             handle.Target = lockObject;
         }
     }
 
-    internal static object kd()
+    internal static object GetExitLockObject()
     {
-        ValueType handle = GetFiberObject();
+        ValueType handle = GetExitLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
-    internal static unsafe void ke()
+    internal static unsafe void FreeExitLock()
     {
-        GCHandle.FromIntPtr(new IntPtr(fiberHandle)).Free();
-        fiberHandle = null;
+        GCHandle.FromIntPtr(new IntPtr(exitLockHandle)).Free();
+        exitLockHandle = null;
     }
 
     public static partial void ThrowModuleLoadException(string p0, Exception p1)

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,10 +26,10 @@ public unsafe class StartupTests
     static void AssertStarted()
     {
         Assert.True(Module1.isInitialized);
-        Assert.Equal(1, Module1.dm);
-        Assert.Equal(32u, Module1.et);
+        Assert.Equal(1, Module1.appDomainCount);
+        Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
-        Assert.Equal(2, Module1.fiberRefCount);
+        Assert.Equal(2, Module1.exitLockRefCount);
         Assert.Equal(__enative_startup_state.initialized, Module1.__native_startup_state);
         Assert.False(Module1.ShouldRunStartup());
     }
@@ -45,11 +45,11 @@ public unsafe class StartupTests
     {
         Module1.OnAppDomainUnload(null, EventArgs.Empty);
         Module1.OnAppDomainUnload(null, EventArgs.Empty);
-        Assert.Equal(0, Module1.dm);
-        Assert.Equal(0u, Module1.et);
+        Assert.Equal(0, Module1.appDomainCount);
+        Assert.Equal(0u, Module1.__exit_list_size);
         Assert.Equal(0u, Module1.__exit_list_size_app_domain);
-        Assert.Equal(0, Module1.fiberRefCount);
-        Assert.True(Module1.fiberHandle == null);
+        Assert.Equal(0, Module1.exitLockRefCount);
+        Assert.True(Module1.exitLockHandle == null);
         Assert.Equal(__enative_startup_state.uninitialized, Module1.__native_startup_state);
         Assert.True(Module1.ShouldRunStartup());
         Start();
@@ -68,20 +68,20 @@ public unsafe class StartupTests
         AppDomain other = AppDomain.CreateDomain("other", null, AppDomain.CurrentDomain.SetupInformation);
         other.DoCallBack(AllocateLockHandle);
         Module1.OnAppDomainUnload(null, EventArgs.Empty);
-        Module1.fiberHandle = ((IntPtr)other.GetData("lock")).ToPointer();
+        Module1.exitLockHandle = ((IntPtr)other.GetData("lock")).ToPointer();
         ModuleLoadException failure = Assert.Throws<ModuleLoadException>(() => Start());
         Assert.Equal("The C++ module failed to load while attempting to initialize the default appdomain.\n", failure.Message);
         Assert.IsType<ArgumentException>(failure.InnerException);
-        Assert.Equal(0, Module1.dm);
-        Module1.fiberHandle = null;
+        Assert.Equal(0, Module1.appDomainCount);
+        Module1.exitLockHandle = null;
         Start();
 
         // The cleanup after a failed load fails as well: its exit lock is gone.
-        Module1.fiberHandle = null;
+        Module1.exitLockHandle = null;
         Exception first = new Exception("first");
         ModuleLoadException nested = Assert.Throws<ModuleLoadException>(() => Module1.HandleUnloadFailure(null, first));
         Assert.IsType<InvalidOperationException>(nested.InnerException);
-        Assert.Equal(0u, Module1.et);
+        Assert.Equal(0u, Module1.__exit_list_size);
         Module1.RunProcessExitCleanup(null);
         Start();
         AssertStarted();

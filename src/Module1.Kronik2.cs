@@ -2,7 +2,7 @@ internal partial class Module1
 {
     internal static unsafe void ReleaseScan(sScan* scan)
     {
-        StandardLibrary.ay* peptides = *(StandardLibrary.ay**)scan;
+        StandardLibrary.PepRecordVector* peptides = *(StandardLibrary.PepRecordVector**)scan;
         if (peptides != null)
         {
             delete(*(void**)((byte*)peptides + 12));

@@ -95,15 +95,15 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.o* StringConstruct(StandardLibrary.o* p0, StandardLibrary.o* p1);
+    public static extern unsafe StandardLibrary.basic_string* StringConstruct(StandardLibrary.basic_string* p0, StandardLibrary.basic_string* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void StringDestruct(StandardLibrary.o* p0);
+    public static extern unsafe void StringDestruct(StandardLibrary.basic_string* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static unsafe partial sbyte* StringCStr(StandardLibrary.o* p0);
+    public static unsafe partial sbyte* StringCStr(StandardLibrary.basic_string* p0);
 
     [DllImport("msvcrt", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -173,59 +173,59 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamEndLine(StandardLibrary.q* p0);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamEndLine(StandardLibrary.basic_ostream* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.o* StringConstruct(StandardLibrary.o* p0, sbyte* p1);
+    public static extern unsafe StandardLibrary.basic_string* StringConstruct(StandardLibrary.basic_string* p0, sbyte* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void IosClear(StandardLibrary.r* p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+    public static extern unsafe void IosClear(StandardLibrary.basic_ios* p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.u* IosRdbuf(StandardLibrary.r* p0);
+    public static extern unsafe StandardLibrary.basic_streambuf* IosRdbuf(StandardLibrary.basic_ios* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, int p1);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamWrite(StandardLibrary.basic_ostream* p0, int p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, uint p1);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamWrite(StandardLibrary.basic_ostream* p0, uint p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamFlush(StandardLibrary.q* p0);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamFlush(StandardLibrary.basic_ostream* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int BufferPutChar(StandardLibrary.u* p0, sbyte p1);
+    public static extern unsafe int BufferPutChar(StandardLibrary.basic_streambuf* p0, sbyte p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void BufferLock(StandardLibrary.u* p0);
+    public static extern unsafe void BufferLock(StandardLibrary.basic_streambuf* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe sbyte IosFill(StandardLibrary.r* p0);
+    public static extern unsafe sbyte IosFill(StandardLibrary.basic_ios* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void BufferUnlock(StandardLibrary.u* p0);
+    public static extern unsafe void BufferUnlock(StandardLibrary.basic_streambuf* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* IosTie(StandardLibrary.r* p0);
+    public static extern unsafe StandardLibrary.basic_ostream* IosTie(StandardLibrary.basic_ios* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void StreamSuffix(StandardLibrary.q* p0);
+    public static extern unsafe void StreamSuffix(StandardLibrary.basic_ostream* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int BufferPutString(StandardLibrary.u* p0, sbyte* p1, int p2);
+    public static extern unsafe int BufferPutString(StandardLibrary.basic_streambuf* p0, sbyte* p1, int p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -320,11 +320,11 @@ internal partial class Module1
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, float p1);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamWrite(StandardLibrary.basic_ostream* p0, float p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe StandardLibrary.q* StreamWrite(StandardLibrary.q* p0, double p1);
+    public static extern unsafe StandardLibrary.basic_ostream* StreamWrite(StandardLibrary.basic_ostream* p0, double p1);
 
     [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -550,7 +550,7 @@ internal partial class Module1
 
     internal static unsafe sbyte* GetLogicErrorMessage(StandardLibrary.logic_error* error)
     {
-        return StringCStr((StandardLibrary.o*)((byte*)error + 12));
+        return StringCStr((StandardLibrary.basic_string*)((byte*)error + 12));
     }
 
     [DebuggerStepThrough]
@@ -658,8 +658,8 @@ internal partial class Module1
     [SpecialName]
     internal static unsafe sScan* CopyScan(sScan* target, sScan* source)
     {
-        StandardLibrary.ay* peptides;
-        StandardLibrary.ay* memory = (StandardLibrary.ay*)@new(24u);
+        StandardLibrary.PepRecordVector* peptides;
+        StandardLibrary.PepRecordVector* memory = (StandardLibrary.PepRecordVector*)@new(24u);
         bool constructed = false;
         try
         {
@@ -681,18 +681,18 @@ internal partial class Module1
                 delete(memory);
             }
         }
-        *(StandardLibrary.ay**)target = peptides;
+        *(StandardLibrary.PepRecordVector**)target = peptides;
         uint _Pos = 0u;
-        StandardLibrary.ay* sourcePeptides = *(StandardLibrary.ay**)source;
-        StandardLibrary.ay* current = sourcePeptides;
+        StandardLibrary.PepRecordVector* sourcePeptides = *(StandardLibrary.PepRecordVector**)source;
+        StandardLibrary.PepRecordVector* current = sourcePeptides;
         uint count = (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6);
         if (0u < count)
         {
             do
             {
-                lh(*(StandardLibrary.ay**)target, lg(sourcePeptides, _Pos));
+                lh(*(StandardLibrary.PepRecordVector**)target, lg(sourcePeptides, _Pos));
                 _Pos = _Pos + 1;
-                sourcePeptides = *(StandardLibrary.ay**)source;
+                sourcePeptides = *(StandardLibrary.PepRecordVector**)source;
                 current = sourcePeptides;
             }
             while (_Pos < (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6));
@@ -724,25 +724,25 @@ internal partial class Module1
         return y2 - x2 * slope + x * slope;
     }
 
-    internal static unsafe StandardLibrary.ba* MakeBufferView(StandardLibrary.ay* vector, StandardLibrary.ba* view)
+    internal static unsafe StandardLibrary.PepRecordIterator* GetPepRecordBegin(StandardLibrary.PepRecordVector* vector, StandardLibrary.PepRecordIterator* iterator)
     {
         PepRecord* first = *(PepRecord**)((byte*)vector + 12);
-        *(int*)view = 0;
+        *(int*)iterator = 0;
         if ((nuint)first > (nuint)(*(PepRecord**)((byte*)vector + 16)))
         {
             _invalid_parameter_noinfo();
         }
-        *(int*)view = *(int*)vector;
-        *(PepRecord**)((byte*)view + 4) = first;
-        return view;
+        *(int*)iterator = *(int*)vector;
+        *(PepRecord**)((byte*)iterator + 4) = first;
+        return iterator;
     }
 
-    internal static unsafe uint GetElementCount(StandardLibrary.bb* vector)
+    internal static unsafe uint GetElementCount(StandardLibrary.PepProfileVector* vector)
     {
         return (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 208);
     }
 
-    internal static unsafe sScan* GetScanAt(StandardLibrary.az* vector, uint _Pos)
+    internal static unsafe sScan* GetScanAt(StandardLibrary.ScanVector* vector, uint _Pos)
     {
         if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) / 268))
         {
@@ -751,7 +751,7 @@ internal partial class Module1
         return (sScan*)(*(byte**)((byte*)vector + 12) + _Pos * 268);
     }
 
-    internal static unsafe iTwo* GetTwoAt(StandardLibrary.bd* vector, uint _Pos)
+    internal static unsafe iTwo* GetTwoAt(StandardLibrary.TwoVector* vector, uint _Pos)
     {
         if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) >> 3))
         {
@@ -760,7 +760,7 @@ internal partial class Module1
         return (iTwo*)(*(byte**)((byte*)vector + 12) + _Pos * 8);
     }
 
-    internal static unsafe void ShrinkEnd(StandardLibrary.bd* vector)
+    internal static unsafe void ShrinkEnd(StandardLibrary.TwoVector* vector)
     {
         int last = *(int*)((byte*)vector + 16);
         if (((last - *(int*)((byte*)vector + 12)) & -8) != 0)
@@ -789,7 +789,7 @@ internal partial class Module1
         delete(*(void**)buffer);
     }
 
-    internal static unsafe void DestroyPepRange(StandardLibrary.bb* vector, sPepProfile* _First, sPepProfile* _Last)
+    internal static unsafe void DestroyPepRange(StandardLibrary.PepProfileVector* vector, sPepProfile* _First, sPepProfile* _Last)
     {
         sPepProfile* current = _First;
         if (_First != _Last)
@@ -803,7 +803,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ClearPepVector(StandardLibrary.bb* vector)
+    internal static unsafe void ClearPepVector(StandardLibrary.PepProfileVector* vector)
     {
         sPepProfile* first = *(sPepProfile**)((byte*)vector + 12);
         if (first != null)
@@ -826,13 +826,13 @@ internal partial class Module1
         *(int*)((byte*)vector + 20) = 0;
     }
 
-    internal static unsafe void ClearScanVector(StandardLibrary.az* vector)
+    internal static unsafe void ClearScanVector(StandardLibrary.ScanVector* vector)
     {
         sScan* first = *(sScan**)((byte*)vector + 12);
         if (first != null)
         {
             StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
-            oe(first, *(sScan**)((byte*)vector + 16), (StandardLibrary.NativeMoveTarget*)((byte*)vector + 8), tag);
+            oe(first, *(sScan**)((byte*)vector + 16), (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
             delete(*(void**)((byte*)vector + 12));
         }
         *(int*)((byte*)vector + 12) = 0;
@@ -840,28 +840,28 @@ internal partial class Module1
         *(int*)((byte*)vector + 20) = 0;
     }
 
-    internal static unsafe void FreePepBlock(StandardLibrary.NativeAssignTarget* allocator, PepRecord* _Ptr, uint count)
+    internal static unsafe void FreePepBlock(StandardLibrary.PepRecordAllocator* allocator, PepRecord* _Ptr, uint count)
     {
         delete(_Ptr);
     }
 
-    internal static unsafe void FreePepProfileBlock(StandardLibrary.NativeCopyTarget* allocator, sPepProfile* _Ptr, uint count)
+    internal static unsafe void FreePepProfileBlock(StandardLibrary.PepProfileAllocator* allocator, sPepProfile* _Ptr, uint count)
     {
         delete(_Ptr);
     }
 
-    internal static unsafe void DestroyScanRange(StandardLibrary.az* vector, sScan* _First, sScan* _Last)
+    internal static unsafe void DestroyScanRange(StandardLibrary.ScanVector* vector, sScan* _First, sScan* _Last)
     {
         StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
-        oe(_First, _Last, (StandardLibrary.NativeMoveTarget*)((byte*)vector + 8), tag);
+        oe(_First, _Last, (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
     }
 
-    internal static unsafe void FreeScanBlock(StandardLibrary.NativeMoveTarget* allocator, sScan* _Ptr, uint count)
+    internal static unsafe void FreeScanBlock(StandardLibrary.ScanAllocator* allocator, sScan* _Ptr, uint count)
     {
         delete(_Ptr);
     }
 
-    internal static unsafe void FreeTwoBlock(StandardLibrary.NativeSwapTarget* allocator, iTwo* _Ptr, uint count)
+    internal static unsafe void FreeTwoBlock(StandardLibrary.TwoAllocator* allocator, iTwo* _Ptr, uint count)
     {
         delete(_Ptr);
     }
@@ -917,7 +917,7 @@ internal partial class Module1
         return start;
     }
 
-    internal static unsafe void ConstructPepAt(StandardLibrary.NativeCopyTarget* allocator, sPepProfile* _Ptr, sPepProfile* _Val)
+    internal static unsafe void ConstructPepAt(StandardLibrary.PepProfileAllocator* allocator, sPepProfile* _Ptr, sPepProfile* _Val)
     {
         sPepProfile* target = _Ptr;
         void* place = _Ptr;
@@ -943,7 +943,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ConstructScanAt(StandardLibrary.NativeMoveTarget* allocator, sScan* _Ptr, sScan* _Val)
+    internal static unsafe void ConstructScanAt(StandardLibrary.ScanAllocator* allocator, sScan* _Ptr, sScan* _Val)
     {
         sScan* target = _Ptr;
         void* place = _Ptr;

@@ -7,19 +7,19 @@ namespace StandardLibrary
 {
     // std::string: one char pointer at 0.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct o
+    internal struct basic_string
     {
     }
 
-    internal struct q
+    internal struct basic_ostream
     {
     }
 
-    internal struct r
+    internal struct basic_ios
     {
     }
 
-    internal struct u
+    internal struct basic_streambuf
     {
     }
 
@@ -39,27 +39,27 @@ namespace StandardLibrary
 
     // The vectors: allocator at 8, first, last and end pointers at 12, 16 and 20.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct ay
+    internal struct PepRecordVector
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct az
+    internal struct ScanVector
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct ba
+    internal struct PepRecordIterator
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct bb
+    internal struct PepProfileVector
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct bd
+    internal struct TwoVector
     {
     }
 
@@ -79,19 +79,19 @@ namespace StandardLibrary
     {
     }
 
-    internal struct NativeAssignTarget
+    internal struct PepRecordAllocator
     {
     }
 
-    internal struct NativeCopyTarget
+    internal struct PepProfileAllocator
     {
     }
 
-    internal struct NativeMoveTarget
+    internal struct ScanAllocator
     {
     }
 
-    internal struct NativeSwapTarget
+    internal struct TwoAllocator
     {
     }
 
@@ -102,18 +102,18 @@ namespace StandardLibrary
 
 internal partial class Module1
 {
-    public static unsafe partial sbyte* StringCStr(StandardLibrary.o* p0)
+    public static unsafe partial sbyte* StringCStr(StandardLibrary.basic_string* p0)
     {
         return *(sbyte**)p0;
     }
 
-    internal static unsafe StandardLibrary.ay* le(StandardLibrary.ay* vector)
+    internal static unsafe StandardLibrary.PepRecordVector* le(StandardLibrary.PepRecordVector* vector)
     {
         *vector = default;
         return vector;
     }
 
-    internal static unsafe PepRecord* lg(StandardLibrary.ay* vector, uint _Pos)
+    internal static unsafe PepRecord* lg(StandardLibrary.PepRecordVector* vector, uint _Pos)
     {
         if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) >> 6))
         {
@@ -122,7 +122,7 @@ internal partial class Module1
         return (PepRecord*)(*(byte**)((byte*)vector + 12) + _Pos * 64);
     }
 
-    internal static unsafe void lh(StandardLibrary.ay* vector, PepRecord* _Val)
+    internal static unsafe void lh(StandardLibrary.PepRecordVector* vector, PepRecord* _Val)
     {
         PepRecord record = *_Val;
         byte* first = *(byte**)((byte*)vector + 12);
@@ -140,7 +140,7 @@ internal partial class Module1
         *(byte**)((byte*)vector + 16) = first + size + 64;
     }
 
-    internal static unsafe void oe(sScan* _First, sScan* _Last, StandardLibrary.NativeMoveTarget* allocator, StandardLibrary._Nonscalar_ptr_iterator_tag tag)
+    internal static unsafe void oe(sScan* _First, sScan* _Last, StandardLibrary.ScanAllocator* allocator, StandardLibrary._Nonscalar_ptr_iterator_tag tag)
     {
         sScan* current = _First;
         if (_First != _Last)

@@ -17,14 +17,14 @@ public unsafe class ContainerTests
     // A scan as Kronik2 builds one: its peptide vector from @new, peptides pushed one by one.
     static sScan* FillScan(sScan* scan, int number, string file, float retentionTime, params int[] peptides)
     {
-        ay* vector = Module1.le((ay*)Module1.@new(24u));
+        PepRecordVector* vector = Module1.le((PepRecordVector*)Module1.@new(24u));
         PepRecord peptide;
         foreach (int id in peptides)
         {
             FillPeptide(&peptide, id);
             Module1.lh(vector, &peptide);
         }
-        *(ay**)scan = vector;
+        *(PepRecordVector**)scan = vector;
         *(int*)((byte*)scan + 4) = number;
         byte[] name = Encoding.ASCII.GetBytes(file + "\0");
         Marshal.Copy(name, 0, (IntPtr)((byte*)scan + 8), name.Length);
@@ -68,7 +68,7 @@ public unsafe class ContainerTests
         return bytes;
     }
 
-    static byte[] Peptides(ay* vector)
+    static byte[] Peptides(PepRecordVector* vector)
     {
         int first = *(int*)((byte*)vector + 12);
         return Bytes((void*)first, *(int*)((byte*)vector + 16) - first);
@@ -76,8 +76,8 @@ public unsafe class ContainerTests
 
     static void AssertCopy(sScan* expected, sScan* actual)
     {
-        ay* expectedPeptides = *(ay**)expected;
-        ay* actualPeptides = *(ay**)actual;
+        PepRecordVector* expectedPeptides = *(PepRecordVector**)expected;
+        PepRecordVector* actualPeptides = *(PepRecordVector**)actual;
         Assert.NotEqual(*(int*)((byte*)expectedPeptides + 12), *(int*)((byte*)actualPeptides + 12));
         Assert.Equal(Peptides(expectedPeptides), Peptides(actualPeptides));
         Assert.Equal(*(int*)((byte*)expected + 4), *(int*)((byte*)actual + 4));
@@ -102,7 +102,7 @@ public unsafe class ContainerTests
         sScan* copy = NewScans(1);
         Module1.ConstructScanAt(null, copy, source);
         AssertCopy(source, copy);
-        Assert.Equal(3 * 64, Peptides(*(ay**)copy).Length);
+        Assert.Equal(3 * 64, Peptides(*(PepRecordVector**)copy).Length);
     }
 
     [Fact]
@@ -120,7 +120,7 @@ public unsafe class ContainerTests
 
         // A scan assigned to itself keeps its peptides.
         Module1.kp(sources, sources);
-        Assert.Equal(2 * 64, Peptides(*(ay**)sources).Length);
+        Assert.Equal(2 * 64, Peptides(*(PepRecordVector**)sources).Length);
     }
 
     [Fact]
@@ -131,8 +131,8 @@ public unsafe class ContainerTests
         FillScan(scans + 1, 2, "b.ms2", 2f, 2, 3);
         FillScan(scans + 2, 3, "c.ms2", 3f);
         Module1.ReleaseScan(scans + 2);
-        *(ay**)(scans + 2) = null;
-        az vector;
+        *(PepRecordVector**)(scans + 2) = null;
+        ScanVector vector;
         SetVector(&vector, scans, 3, 268);
         Module1.ClearScanVector(&vector);
         Assert.Equal(new byte[12], Bytes((byte*)&vector + 12, 12));
@@ -162,7 +162,7 @@ public unsafe class ContainerTests
         AssertCopy(sources, copies);
         AssertCopy(sources + 1, copies + 1);
 
-        bb vector;
+        PepProfileVector vector;
         SetVector(&vector, copies, 2, 208);
         Assert.Equal(2u, Module1.GetElementCount(&vector));
         Module1.ClearPepVector(&vector);
@@ -175,18 +175,18 @@ public unsafe class ContainerTests
     public void ElementsAreReachedCountedAndPopped()
     {
         sScan* scans = NewScans(2);
-        az scanVector;
+        ScanVector scanVector;
         SetVector(&scanVector, scans, 2, 268);
         Assert.True(Module1.GetScanAt(&scanVector, 1u) == scans + 1);
         Module1.FreeScanBlock(null, scans, 2u);
 
-        ay* peptides = *(ay**)FillScan(NewScans(1), 1, "a.ms2", 1f, 7, 8);
-        ba view;
-        Module1.MakeBufferView(peptides, &view);
-        Assert.Equal(*(int*)((byte*)peptides + 12), *(int*)((byte*)&view + 4));
+        PepRecordVector* peptides = *(PepRecordVector**)FillScan(NewScans(1), 1, "a.ms2", 1f, 7, 8);
+        PepRecordIterator iterator;
+        Module1.GetPepRecordBegin(peptides, &iterator);
+        Assert.Equal(*(int*)((byte*)peptides + 12), *(int*)((byte*)&iterator + 4));
 
         iTwo* pairs = (iTwo*)Module1.@new(3 * 8u);
-        bd pairVector;
+        TwoVector pairVector;
         SetVector(&pairVector, pairs, 3, 8);
         Assert.True(Module1.GetTwoAt(&pairVector, 2u) == pairs + 2);
         Module1.ShrinkEnd(&pairVector);

@@ -13,21 +13,21 @@ internal static unsafe class Program
     {
         Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
         sScan* scan = (sScan*)Module1.@new(268u);
-        *(ay**)scan = Module1.le((ay*)Module1.@new(24u));
+        *(PepRecordVector**)scan = Module1.le((PepRecordVector*)Module1.@new(24u));
         PepRecord peptide;
         *(int*)&peptide = 2;
         *(double*)((byte*)&peptide + 8) = 1044.5627;
-        Module1.lh(*(ay**)scan, &peptide);
+        Module1.lh(*(PepRecordVector**)scan, &peptide);
         *(int*)&peptide = 3;
         *(double*)((byte*)&peptide + 8) = 2211.1042;
-        Module1.lh(*(ay**)scan, &peptide);
+        Module1.lh(*(PepRecordVector**)scan, &peptide);
         *(int*)((byte*)scan + 4) = 1207;
         Marshal.Copy(Encoding.ASCII.GetBytes("run1.ms2\0"), 0, (IntPtr)((byte*)scan + 8), 9);
         *(float*)((byte*)scan + 264) = 35.42f;
 
         sScan* copy = (sScan*)Module1.@new(268u);
         Module1.ConstructScanAt(null, copy, scan);
-        ay* peptides = *(ay**)copy;
+        PepRecordVector* peptides = *(PepRecordVector**)copy;
         uint count = (uint)((*(int*)((byte*)peptides + 16) - *(int*)((byte*)peptides + 12)) / 64);
         Console.WriteLine("copy of scan {0} of {1} at {2} min: {3} peptides", *(int*)((byte*)copy + 4), Marshal.PtrToStringAnsi((IntPtr)((byte*)copy + 8)), *(float*)((byte*)copy + 264), count);
         for (uint i = 0; i < count; i++)

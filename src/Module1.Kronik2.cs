@@ -10,7 +10,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe sScan* kp(sScan* target, sScan* source)
+    internal static unsafe sScan* AssignScan(sScan* target, sScan* source)
     {
         if (target != source)
         {
@@ -20,7 +20,7 @@ internal partial class Module1
         return target;
     }
 
-    internal static unsafe sPepProfile* kt(sPepProfile* target, sPepProfile* source)
+    internal static unsafe sPepProfile* CopyPepProfile(sPepProfile* target, sPepProfile* source)
     {
         *target = *source;
         uint size = (uint)(*(int*)((byte*)source + 204) * 64);
@@ -30,12 +30,12 @@ internal partial class Module1
         return target;
     }
 
-    internal static unsafe sPepProfile* kv(sPepProfile* target, sPepProfile* source)
+    internal static unsafe sPepProfile* AssignPepProfile(sPepProfile* target, sPepProfile* source)
     {
         if (target != source)
         {
             ReleasePepProfile(target);
-            kt(target, source);
+            CopyPepProfile(target, source);
         }
         return target;
     }

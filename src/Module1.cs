@@ -665,7 +665,7 @@ internal partial class Module1
         {
             if (memory != null)
             {
-                peptides = le(memory);
+                peptides = ConstructPepRecordVector(memory);
                 constructed = true;
             }
             else
@@ -690,7 +690,7 @@ internal partial class Module1
         {
             do
             {
-                lh(*(StandardLibrary.PepRecordVector**)target, lg(sourcePeptides, _Pos));
+                PushPepRecord(*(StandardLibrary.PepRecordVector**)target, GetPepRecordAt(sourcePeptides, _Pos));
                 _Pos = _Pos + 1;
                 sourcePeptides = *(StandardLibrary.PepRecordVector**)source;
                 current = sourcePeptides;
@@ -832,7 +832,7 @@ internal partial class Module1
         if (first != null)
         {
             StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
-            oe(first, *(sScan**)((byte*)vector + 16), (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
+            DestroyScans(first, *(sScan**)((byte*)vector + 16), (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
             delete(*(void**)((byte*)vector + 12));
         }
         *(int*)((byte*)vector + 12) = 0;
@@ -853,7 +853,7 @@ internal partial class Module1
     internal static unsafe void DestroyScanRange(StandardLibrary.ScanVector* vector, sScan* _First, sScan* _Last)
     {
         StandardLibrary._Nonscalar_ptr_iterator_tag tag = default;
-        oe(_First, _Last, (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
+        DestroyScans(_First, _Last, (StandardLibrary.ScanAllocator*)((byte*)vector + 8), tag);
     }
 
     internal static unsafe void FreeScanBlock(StandardLibrary.ScanAllocator* allocator, sScan* _Ptr, uint count)
@@ -875,7 +875,7 @@ internal partial class Module1
             nint offset = (nint)_Dest - (nint)_First;
             do
             {
-                kv((sPepProfile*)(offset + (nint)current), current);
+                AssignPepProfile((sPepProfile*)(offset + (nint)current), current);
                 current = (sPepProfile*)((byte*)current + 208);
             }
             while (current != _Last);
@@ -893,7 +893,7 @@ internal partial class Module1
             do
             {
                 current = (sPepProfile*)((byte*)current - 208);
-                kv((sPepProfile*)(offset + (nint)current), current);
+                AssignPepProfile((sPepProfile*)(offset + (nint)current), current);
             }
             while (current != _First);
         }
@@ -910,7 +910,7 @@ internal partial class Module1
             do
             {
                 current = (sScan*)((byte*)current - 268);
-                kp((sScan*)(offset + (nint)current), current);
+                AssignScan((sScan*)(offset + (nint)current), current);
             }
             while (current != _First);
         }
@@ -930,7 +930,7 @@ internal partial class Module1
             }
             else
             {
-                kt(_Ptr, _Val);
+                CopyPepProfile(_Ptr, _Val);
                 constructed = true;
             }
         }

@@ -107,13 +107,13 @@ internal partial class Module1
         return *(sbyte**)p0;
     }
 
-    internal static unsafe StandardLibrary.PepRecordVector* le(StandardLibrary.PepRecordVector* vector)
+    internal static unsafe StandardLibrary.PepRecordVector* ConstructPepRecordVector(StandardLibrary.PepRecordVector* vector)
     {
         *vector = default;
         return vector;
     }
 
-    internal static unsafe PepRecord* lg(StandardLibrary.PepRecordVector* vector, uint _Pos)
+    internal static unsafe PepRecord* GetPepRecordAt(StandardLibrary.PepRecordVector* vector, uint _Pos)
     {
         if (_Pos >= (uint)((*(int*)((byte*)vector + 16) - *(int*)((byte*)vector + 12)) >> 6))
         {
@@ -122,7 +122,7 @@ internal partial class Module1
         return (PepRecord*)(*(byte**)((byte*)vector + 12) + _Pos * 64);
     }
 
-    internal static unsafe void lh(StandardLibrary.PepRecordVector* vector, PepRecord* _Val)
+    internal static unsafe void PushPepRecord(StandardLibrary.PepRecordVector* vector, PepRecord* _Val)
     {
         PepRecord record = *_Val;
         byte* first = *(byte**)((byte*)vector + 12);
@@ -140,7 +140,7 @@ internal partial class Module1
         *(byte**)((byte*)vector + 16) = first + size + 64;
     }
 
-    internal static unsafe void oe(sScan* _First, sScan* _Last, StandardLibrary.ScanAllocator* allocator, StandardLibrary._Nonscalar_ptr_iterator_tag tag)
+    internal static unsafe void DestroyScans(sScan* _First, sScan* _Last, StandardLibrary.ScanAllocator* allocator, StandardLibrary._Nonscalar_ptr_iterator_tag tag)
     {
         sScan* current = _First;
         if (_First != _Last)

@@ -17,12 +17,12 @@ public unsafe class ContainerTests
     // A scan as Kronik2 builds one: its peptide vector from @new, peptides pushed one by one.
     static sScan* FillScan(sScan* scan, int number, string file, float retentionTime, params int[] peptides)
     {
-        PepRecordVector* vector = Module1.le((PepRecordVector*)Module1.@new(24u));
+        PepRecordVector* vector = Module1.ConstructPepRecordVector((PepRecordVector*)Module1.@new(24u));
         PepRecord peptide;
         foreach (int id in peptides)
         {
             FillPeptide(&peptide, id);
-            Module1.lh(vector, &peptide);
+            Module1.PushPepRecord(vector, &peptide);
         }
         *(PepRecordVector**)scan = vector;
         *(int*)((byte*)scan + 4) = number;
@@ -119,7 +119,7 @@ public unsafe class ContainerTests
         AssertCopy(sources + 1, targets + 1);
 
         // A scan assigned to itself keeps its peptides.
-        Module1.kp(sources, sources);
+        Module1.AssignScan(sources, sources);
         Assert.Equal(2 * 64, Peptides(*(PepRecordVector**)sources).Length);
     }
 

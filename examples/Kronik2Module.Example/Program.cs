@@ -13,14 +13,14 @@ internal static unsafe class Program
     {
         Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
         sScan* scan = (sScan*)Module1.@new(268u);
-        *(PepRecordVector**)scan = Module1.le((PepRecordVector*)Module1.@new(24u));
+        *(PepRecordVector**)scan = Module1.ConstructPepRecordVector((PepRecordVector*)Module1.@new(24u));
         PepRecord peptide;
         *(int*)&peptide = 2;
         *(double*)((byte*)&peptide + 8) = 1044.5627;
-        Module1.lh(*(PepRecordVector**)scan, &peptide);
+        Module1.PushPepRecord(*(PepRecordVector**)scan, &peptide);
         *(int*)&peptide = 3;
         *(double*)((byte*)&peptide + 8) = 2211.1042;
-        Module1.lh(*(PepRecordVector**)scan, &peptide);
+        Module1.PushPepRecord(*(PepRecordVector**)scan, &peptide);
         *(int*)((byte*)scan + 4) = 1207;
         Marshal.Copy(Encoding.ASCII.GetBytes("run1.ms2\0"), 0, (IntPtr)((byte*)scan + 8), 9);
         *(float*)((byte*)scan + 264) = 35.42f;
@@ -32,7 +32,7 @@ internal static unsafe class Program
         Console.WriteLine("copy of scan {0} of {1} at {2} min: {3} peptides", *(int*)((byte*)copy + 4), Marshal.PtrToStringAnsi((IntPtr)((byte*)copy + 8)), *(float*)((byte*)copy + 264), count);
         for (uint i = 0; i < count; i++)
         {
-            PepRecord* record = Module1.lg(peptides, i);
+            PepRecord* record = Module1.GetPepRecordAt(peptides, i);
             Console.WriteLine("  charge {0}, mass {1}", *(int*)record, *(double*)((byte*)record + 8));
         }
         Console.WriteLine("retention time of scan 1210 between scans 1207 and 1215: {0:F3} min", Module1.InterpolateLinear(null, 1207, 1215, 35.42, 36.02, 1210));

@@ -334,7 +334,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool CanRunNativeExit()
     {
-        if ((byte)((__native_dllmain_reason == uint.MaxValue) ? 1 : 0) != 0)
+        if (__native_dllmain_reason == uint.MaxValue)
         {
             return true;
         }
@@ -354,7 +354,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldRunStartup()
     {
-        if (((NeedsProcessStartup() && !isProcessInitialized) || (NeedsNativeStartup() && !isNativeInitialized && __native_startup_state == __enative_startup_state.uninitialized)) ? true : false)
+        if ((NeedsProcessStartup() && !isProcessInitialized) || (NeedsNativeStartup() && !isNativeInitialized && __native_startup_state == __enative_startup_state.uninitialized))
         {
             return true;
         }
@@ -500,7 +500,7 @@ internal partial class Module1
             {
                 HandleUnloadFailure(languageSupport, null);
             }
-            ThrowModuleLoadException(GetHandleMessage((HandleSlot*)languageSupport), (Exception)null);
+            ThrowModuleLoadException(GetHandleMessage((HandleSlot*)languageSupport), null);
         }
     }
 
@@ -558,8 +558,7 @@ internal partial class Module1
     {
         if (exitLockHandle != null)
         {
-            IntPtr handle = new IntPtr(exitLockHandle);
-            return (ValueType)GCHandle.FromIntPtr(handle);
+            return GCHandle.FromIntPtr(new IntPtr(exitLockHandle));
         }
         return null;
     }
@@ -609,10 +608,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
-        bool ready = TryEnsureExitLock() == expected;
-        if (ready == true)
+        if (TryEnsureExitLock())
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
             __onexitbegin_m = (void**)_encode_pointer(memory.ToPointer());
@@ -626,9 +623,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool expected = true;
-        bool ready = TryEnsureExitLock() == expected;
-        if (ready == true)
+        if (TryEnsureExitLock())
         {
             IntPtr memory = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (void**)_encode_pointer(memory.ToPointer());
@@ -684,8 +679,7 @@ internal partial class Module1
         *(StandardLibrary.PepRecordVector**)target = peptides;
         uint _Pos = 0u;
         StandardLibrary.PepRecordVector* sourcePeptides = *(StandardLibrary.PepRecordVector**)source;
-        StandardLibrary.PepRecordVector* current = sourcePeptides;
-        uint count = (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6);
+        uint count = (uint)((*(int*)((byte*)sourcePeptides + 16) - *(int*)((byte*)sourcePeptides + 12)) >> 6);
         if (0u < count)
         {
             do
@@ -693,9 +687,8 @@ internal partial class Module1
                 PushPepRecord(*(StandardLibrary.PepRecordVector**)target, GetPepRecordAt(sourcePeptides, _Pos));
                 _Pos = _Pos + 1;
                 sourcePeptides = *(StandardLibrary.PepRecordVector**)source;
-                current = sourcePeptides;
             }
-            while (_Pos < (uint)((*(int*)((byte*)current + 16) - *(int*)((byte*)current + 12)) >> 6));
+            while (_Pos < (uint)((*(int*)((byte*)sourcePeptides + 16) - *(int*)((byte*)sourcePeptides + 12)) >> 6));
         }
         *(int*)((byte*)target + 4) = *(int*)((byte*)source + 4);
         sbyte* from = (sbyte*)((byte*)source + 8);
@@ -728,7 +721,7 @@ internal partial class Module1
     {
         PepRecord* first = *(PepRecord**)((byte*)vector + 12);
         *(int*)iterator = 0;
-        if ((nuint)first > (nuint)(*(PepRecord**)((byte*)vector + 16)))
+        if (first > *(PepRecord**)((byte*)vector + 16))
         {
             _invalid_parameter_noinfo();
         }
@@ -919,8 +912,6 @@ internal partial class Module1
 
     internal static unsafe void ConstructPepAt(StandardLibrary.PepProfileAllocator* allocator, sPepProfile* _Ptr, sPepProfile* _Val)
     {
-        sPepProfile* target = _Ptr;
-        void* place = _Ptr;
         bool constructed = false;
         try
         {
@@ -938,15 +929,13 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete(target, place);
+                delete(_Ptr, _Ptr);
             }
         }
     }
 
     internal static unsafe void ConstructScanAt(StandardLibrary.ScanAllocator* allocator, sScan* _Ptr, sScan* _Val)
     {
-        sScan* target = _Ptr;
-        void* place = _Ptr;
         bool constructed = false;
         try
         {
@@ -964,7 +953,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                delete(target, place);
+                delete(_Ptr, _Ptr);
             }
         }
     }

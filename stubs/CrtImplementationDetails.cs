@@ -192,20 +192,20 @@ internal partial class Module1
         exitLockHandle = null;
     }
 
-    public static partial void ThrowModuleLoadException(string p0, Exception p1)
+    public static partial void ThrowModuleLoadException(string message, Exception innerException)
     {
-        throw new ModuleLoadException(p0, p1);
+        throw new ModuleLoadException(message, innerException);
     }
 
-    public static partial void ThrowNestedModuleLoadException(Exception p0, Exception p1)
+    public static partial void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        throw new ModuleLoadException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", p1 ?? p0);
+        throw new ModuleLoadException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", nestedException ?? innerException);
     }
 
-    public static partial void RegisterModuleUninitializer(EventHandler p0)
+    public static partial void RegisterModuleUninitializer(EventHandler handler)
     {
-        AppDomain.CurrentDomain.DomainUnload += p0;
-        AppDomain.CurrentDomain.ProcessExit += p0;
+        AppDomain.CurrentDomain.DomainUnload += handler;
+        AppDomain.CurrentDomain.ProcessExit += handler;
     }
 
     public static partial void _cexit()
@@ -213,13 +213,13 @@ internal partial class Module1
         Console.Out.Flush();
     }
 
-    public static unsafe partial void* _encode_pointer(void* p0)
+    public static unsafe partial void* _encode_pointer(void* pointer)
     {
-        return (void*)((nint)p0 ^ pointerCookie);
+        return (void*)((nint)pointer ^ pointerCookie);
     }
 
-    public static unsafe partial void* _decode_pointer(void* p0)
+    public static unsafe partial void* _decode_pointer(void* pointer)
     {
-        return (void*)((nint)p0 ^ pointerCookie);
+        return (void*)((nint)pointer ^ pointerCookie);
     }
 }

@@ -102,9 +102,9 @@ namespace StandardLibrary
 
 internal partial class Module1
 {
-    public static unsafe partial sbyte* StringCStr(StandardLibrary.basic_string* p0)
+    public static unsafe partial sbyte* StringCStr(StandardLibrary.basic_string* text)
     {
-        return *(sbyte**)p0;
+        return *(sbyte**)text;
     }
 
     internal static unsafe StandardLibrary.PepRecordVector* ConstructPepRecordVector(StandardLibrary.PepRecordVector* vector)
